@@ -94,7 +94,7 @@ namespace SOLNOTEC.Device.Wemo
                 apServer.onConsole = console;
 
             foreach (var leDevice in getDevices ())
-                leDevice.Link.setConsole(console);
+                leDevice.Link.Console(console);
         }
         internal List<IWemoDevice> getDevices()
         {
@@ -209,7 +209,7 @@ namespace SOLNOTEC.Device.Wemo
 
                 // Every existing device is told the outcome, failure here and success below.
                 foreach (var leRejected in getDevices())
-                    leRejected.Link.onServerFailed();
+                    leRejected.Link.Cancel();
 
                 return false;
             }
@@ -217,7 +217,7 @@ namespace SOLNOTEC.Device.Wemo
             apServer = ldServer;
 
             foreach (var leRejected in getDevices())
-                leRejected.Link.onServerReady();
+                leRejected.Link.Resub();
 
             return true;
         }
@@ -291,7 +291,7 @@ namespace SOLNOTEC.Device.Wemo
                 // on each port in cPorts in turn. Hosts are compared without regard to case.
                 foreach (var leHost in llKnown.Where(feHost => !llAnnounced.Contains(feHost)))
                 {
-                    if (getDevices().Any(feExisting => string.Equals(feExisting.Host, leHost, StringComparison.OrdinalIgnoreCase)))
+                    if (getDevices().Any(feExisting => string.Equals(feExisting.Link.Host, leHost, StringComparison.OrdinalIgnoreCase)))
                         continue; // already connected
 
                     foreach (var lePort in cPorts)
@@ -362,11 +362,11 @@ namespace SOLNOTEC.Device.Wemo
                 }
 
                 // Announcing happens outside the lock. The first read runs before onAdd, so the
-                // control system is first told of the device with its current state, and isValid
+                // control system is first told of the device with its current state, and aSubscribe
                 // is set only after that.
                 if (!announce)
                 {
-                    leDevice.Link.setProbedAddress(b, d, e);
+                    leDevice.Link.Console(b, d, e);
                     return;
                 }
 
@@ -374,8 +374,8 @@ namespace SOLNOTEC.Device.Wemo
 
                 aoCreateDevice ((SOLNOTECBaseDevice)leDevice);
 
-                leDevice.Link.isValid = true;
-                leDevice.Link.onDeviceReady();
+                leDevice.Link.aSubscribe = true;
+                leDevice.Link.Subscribe();
             }
             catch (System.Exception ex)
             { onException?.Invoke($"SOLNOTECWemo.CreateDevice ({b}, {d})", ex); }
@@ -488,7 +488,7 @@ namespace SOLNOTEC.Device.Wemo
 
                 // An event with no properties leaves the device unchanged.
                 if (llProperties.Count > 0)
-                    leDevice.Link.updateValues(llProperties);
+                    leDevice.Link.apply(llProperties);
             }
             catch (Exception e)
             { onException?.Invoke("SOLNOTECWemo.Process", e); }

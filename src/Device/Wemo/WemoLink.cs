@@ -197,6 +197,32 @@ namespace SOLNOTEC.Device.Wemo
             aPoller.TryEnqueue(true);
         }
 
+        /// <summary>
+        /// As setState, but the second value is the brightness, sent only when positive.
+        /// </summary>
+        internal void set(int pBinaryState, int pBrightness)
+        {
+            { var write = onConsole; if (write != null) write("Wemo Link set " + UDN + " " + pBinaryState + " " + pBrightness); }
+            var values = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("BinaryState", pBinaryState.ToString()) };
+            if (pBrightness > 0) values.Add(new KeyValuePair<string, string>("brightness", pBrightness.ToString()));
+            lock (aDetailLock)
+            {
+                aOnNext = () => apply("SetBinaryState", null, values);
+            }
+            aPoller.TryEnqueue(true);
+        }
+
+        /// <summary>
+        /// Sends the action and applies its reply as read does; pDone, when given, runs after.
+        /// </summary>
+        private void apply(string pAction, Action pDone, List<KeyValuePair<string, string>> pValues)
+        {
+            { var write = onConsole; if (write != null) write("Wemo Link apply " + UDN + " " + pAction + " " + string.Join(" ", pValues.Select(Show))); }
+            var post = Command(pAction, pValues);
+            if (post != null) apply(post);
+            if (pDone != null) pDone();
+        }
+
         private void Poll(bool pAny)
         {
             { var write = onConsole; if (write != null) write("Wemo Link Poll " + UDN); }
@@ -227,7 +253,7 @@ namespace SOLNOTEC.Device.Wemo
                 changed = !available || aBase.ToString() != old;
             }
             // Notified outside the lock, and only while subscribed.
-            if (aSubscribe && changed) aOwner.Changed(aBase);
+            if (aSubscribe && changed) aOwner.aoDeviceValueChanged(aBase);
         }
 
         private void Fail()
@@ -244,7 +270,7 @@ namespace SOLNOTEC.Device.Wemo
                     marked = true;
                 }
             }
-            if (marked && aSubscribe) aOwner.Changed(aBase);
+            if (marked && aSubscribe) aOwner.aoDeviceValueChanged(aBase);
             // Exchange returns the old flag, so a second caller, including the nested Fail that
             // read() below can trigger, returns here.
             if (aDone || Interlocked.Exchange(ref aLoop, 1) == 1) return;
@@ -494,7 +520,7 @@ namespace SOLNOTEC.Device.Wemo
             try
             {
                 if (aDone) return;
-                var ip = aOwner.addr(this);
+                var ip = aOwner.aoServerAddress(this);
                 // With no local address the timer and SID are dropped, and nothing retries until
                 // Subscribe is called again.
                 if (ip == string.Empty)
@@ -663,6 +689,19 @@ namespace SOLNOTEC.Device.Wemo
         {
             var write = onException;
             if (write != null) write(label, ex);
+        }
+
+        /// <summary>
+        /// The UDN characters that make Key: letters and digits.
+        /// </summary>
+        private static bool Letter(char pChar)
+        {
+            return pChar < 128 && char.IsLetterOrDigit(pChar);
+        }
+
+        private static string Show(KeyValuePair<string, string> pPair)
+        {
+            return pPair.Key + "=" + pPair.Value;
         }
 
         private bool Other(int pPort)

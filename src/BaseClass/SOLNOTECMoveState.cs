@@ -1,0 +1,8 @@
+namespace SOLNOTEC.BaseClass
+{
+    public enum SOLNOTECMoveState
+    {
+        Open,
+        Closed
+    }
+}
