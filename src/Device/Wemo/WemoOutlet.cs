@@ -45,7 +45,7 @@ namespace SOLNOTEC.Device.Wemo
         {
             { var write = onConsole; if (write != null) write("Wemo Outlet Place " + ID + " " + active); }
             isOn = active;
-            state = active ? SOLNOTECMoveState.Open : SOLNOTECMoveState.Closed;
+            state = active ? SOLNOTECMoveState.Closed : SOLNOTECMoveState.Open;
         }
 
         public override void pollingUpdate()
