@@ -185,28 +185,27 @@ namespace SOLNOTEC.Device.Wemo
         internal void setState(int pBinaryState, int pFaultState)
         {
             { var write = onConsole; if (write != null) write("Wemo Link setState " + UDN + " " + pBinaryState + " " + pFaultState); }
-            var values = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("BinaryState", pBinaryState.ToString()) };
-            // FaultState is sent only when positive; zero or less leaves it out.
-            if (pFaultState > 0) values.Add(new KeyValuePair<string, string>("FaultState", pFaultState.ToString()));
-            lock (aDetailLock)
-            {
-                // Replaces any command not yet taken by Poll, so rapid presses send only the
-                // latest state.
-                aOnNext = () => apply("SetBinaryState", null, values);
-            }
-            aPoller.TryEnqueue(true);
+            setState(pBinaryState, "FaultState", pFaultState);
         }
 
         /// <summary>
-        /// As setState, but the second value is the brightness, sent only when positive.
+        /// As setState, but the second value is the brightness.
         /// </summary>
         internal void set(int pBinaryState, int pBrightness)
         {
             { var write = onConsole; if (write != null) write("Wemo Link set " + UDN + " " + pBinaryState + " " + pBrightness); }
+            setState(pBinaryState, "brightness", pBrightness);
+        }
+
+        private void setState(int pBinaryState, string pName, int pValue)
+        {
             var values = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("BinaryState", pBinaryState.ToString()) };
-            if (pBrightness > 0) values.Add(new KeyValuePair<string, string>("brightness", pBrightness.ToString()));
+            // The second value is sent only when positive; zero or less leaves it out.
+            if (pValue > 0) values.Add(new KeyValuePair<string, string>(pName, pValue.ToString()));
             lock (aDetailLock)
             {
+                // Replaces any command not yet taken by Poll, so rapid presses send only the
+                // latest state.
                 aOnNext = () => apply("SetBinaryState", null, values);
             }
             aPoller.TryEnqueue(true);
