@@ -74,6 +74,14 @@ namespace SOLNOTEC.Tests
                     Assert.False(wemo.Driver.isListening);
                     Assert.Equal("Lamp", Assert.Single(wemo.Added).Name);
                     Assert.DoesNotContain(unit.Received, text => text.StartsWith("SUBSCRIBE"));
+
+                    // A port that a driver of this process listens on already.
+                    using (var other = new Wemo("127.0.0.14"))
+                    {
+                        Assert.True(other.Driver.Link(18925));
+                        Assert.False(wemo.Driver.Link(18925));
+                        Assert.Contains(wemo.Errors, text => text.StartsWith("Port 18925 is already served by another listener in this process"));
+                    }
                 }
             }
             finally { blocker.Stop(); }

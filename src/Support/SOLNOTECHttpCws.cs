@@ -17,9 +17,11 @@ namespace SOLNOTEC.Support
         public Action onDuplicate;
 
         /// <summary>
-        /// Windows' code for a prefix that this process has already registered.
+        /// The codes for a prefix that this process has already registered: Windows' own, and the
+        /// one of the managed listener that other systems use.
         /// </summary>
         private const int cAlreadyExists = 183;
+        private const int cAlreadyListening = 400;
 
         private readonly HttpListener apListener = new HttpListener();
 
@@ -37,7 +39,7 @@ namespace SOLNOTEC.Support
             }
             catch (HttpListenerException e)
             {
-                if (e.ErrorCode == cAlreadyExists)
+                if (e.ErrorCode == cAlreadyExists || e.ErrorCode == cAlreadyListening)
                     onDuplicate?.Invoke();
 
                 onConsole?.Invoke($"SOLNOTECHttpCws.Link ({prefix}): {e.Message}");

@@ -204,7 +204,7 @@ namespace SOLNOTEC.Device.Wemo
                 ldServer.Dispose();
 
                 onError?.Invoke(lbDuplicate
-                    ? $"Port {b} is already served by another listener in this process (never reached: initial bind failed)"
+                    ? $"Port {b} is already served by another listener in this process"
                     : $"Unable to listen on port {b}; the port may be in use or blocked by a firewall. The Wemo will not send events");
 
                 // Every existing device is told the outcome, failure here and success below.
