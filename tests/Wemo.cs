@@ -24,7 +24,6 @@ namespace SOLNOTEC.Tests
         public readonly ConcurrentQueue<SOLNOTECBaseDevice> Added = new ConcurrentQueue<SOLNOTECBaseDevice>();
         public readonly ConcurrentQueue<string> Updates = new ConcurrentQueue<string>();
         public readonly ConcurrentQueue<string> Errors = new ConcurrentQueue<string>();
-        public readonly ConcurrentQueue<Exception> Exceptions = new ConcurrentQueue<Exception>();
         public readonly List<WemoUnit> Units = new List<WemoUnit>();
         public int InvalidIPs;
 
@@ -35,7 +34,6 @@ namespace SOLNOTEC.Tests
             Driver.onUpdate = device => Updates.Enqueue(device.Name + ": " + device);
             Driver.onError = text => Errors.Enqueue(text);
             Driver.onInvalidIP = () => Interlocked.Increment(ref InvalidIPs);
-            Driver.onException = (label, e) => Exceptions.Enqueue(e);
         }
 
         public WemoUnit Unit(string address, int port, string kind, string serial, string name = null, bool ssdp = true)

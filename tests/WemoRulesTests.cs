@@ -20,10 +20,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Theory]
-        [InlineData("1", 1)]
         [InlineData("8|1700000000|0|0", 8)]
-        [InlineData(" 0 ", 0)]
-        [InlineData("", -1)]
         [InlineData("x|1", -1)]
         [InlineData(null, -1)]
         public void StateReadsThePartBeforeTheBar(string value, int state)

@@ -100,7 +100,7 @@ namespace SOLNOTEC.Support
 
                 return Response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
             }
-            catch (Exception e) when (e is HttpRequestException || e is OperationCanceledException)
+            catch (Exception e) when (e is HttpRequestException || e is OperationCanceledException || e is ObjectDisposedException)
             {
                 NoAnswerReason = e.Message;
                 onConsole?.Invoke($"SOLNOTECHttp.{method} {path}: no answer, {e.Message}");
