@@ -60,31 +60,27 @@ namespace SOLNOTEC.Tests
         [Fact]
         public void LinkOnAPortInUseFailsButStillSearches()
         {
-            var blocker = new TcpListener(IPAddress.Any, 18913);
-            blocker.Start();
-            try
+            using (var blocker = new TcpListener(IPAddress.Any, 18913))
+            using (var wemo = new Wemo("127.0.0.14"))
             {
-                using (var wemo = new Wemo("127.0.0.14"))
+                blocker.Start();
+                var unit = wemo.Unit("127.0.0.14", 49153, "Socket", "114", "Lamp");
+
+                Assert.False(wemo.Driver.Link(18913));
+
+                Assert.Contains(wemo.Errors, text => text.StartsWith("Unable to listen on port 18913"));
+                Assert.False(wemo.Driver.isListening);
+                Assert.Equal("Lamp", Assert.Single(wemo.Added).Name);
+                Assert.DoesNotContain(unit.Received, text => text.StartsWith("SUBSCRIBE"));
+
+                // A port that a driver of this process listens on already.
+                using (var other = new Wemo("127.0.0.14"))
                 {
-                    var unit = wemo.Unit("127.0.0.14", 49153, "Socket", "114", "Lamp");
-
-                    Assert.False(wemo.Driver.Link(18913));
-
-                    Assert.Contains(wemo.Errors, text => text.StartsWith("Unable to listen on port 18913"));
-                    Assert.False(wemo.Driver.isListening);
-                    Assert.Equal("Lamp", Assert.Single(wemo.Added).Name);
-                    Assert.DoesNotContain(unit.Received, text => text.StartsWith("SUBSCRIBE"));
-
-                    // A port that a driver of this process listens on already.
-                    using (var other = new Wemo("127.0.0.14"))
-                    {
-                        Assert.True(other.Driver.Link(18925));
-                        Assert.False(wemo.Driver.Link(18925));
-                        Assert.Contains(wemo.Errors, text => text.StartsWith("Port 18925 is already served by another listener in this process"));
-                    }
+                    Assert.True(other.Driver.Link(18925));
+                    Assert.False(wemo.Driver.Link(18925));
+                    Assert.Contains(wemo.Errors, text => text.StartsWith("Port 18925 is already served by another listener in this process"));
                 }
             }
-            finally { blocker.Stop(); }
         }
 
         [Fact]
@@ -174,68 +170,60 @@ namespace SOLNOTEC.Tests
         [Fact]
         public void SubscriptionsAreRenewedMovedAndDropped()
         {
-            var blocker = new TcpListener(IPAddress.Any, 18919);
-            blocker.Start();
-            try
+            using (var blocker = new TcpListener(IPAddress.Any, 18919))
+            using (var wemo = new Wemo("127.0.0.19"))
             {
-                using (var wemo = new Wemo("127.0.0.19"))
-                {
-                    var unit = wemo.Unit("127.0.0.19", 49153, "Socket", "119", "Fan");
-                    wemo.Driver.Link(18917);
-                    var fan = wemo.Device<WemoOutlet>("Fan");
-                    var first = fan.Link.SID;
-                    Assert.StartsWith("uuid:", first);
+                blocker.Start();
+                var unit = wemo.Unit("127.0.0.19", 49153, "Socket", "119", "Fan");
+                wemo.Driver.Link(18917);
+                var fan = wemo.Device<WemoOutlet>("Fan");
+                var first = fan.Link.SID;
+                Assert.StartsWith("uuid:", first);
 
-                    // Lost and found again at the same place: the subscription is renewed.
-                    unit.Stop();
-                    wemo.Driver.refresh();
-                    Assert.False(fan.isAvailable);
-                    unit.Start();
-                    wemo.Driver.search();
-                    Assert.True(fan.isAvailable);
-                    Assert.Contains("SUBSCRIBE renew " + first, unit.Received);
+                // Lost and found again at the same place: the subscription is renewed.
+                unit.Stop();
+                wemo.Driver.refresh();
+                Assert.False(fan.isAvailable);
+                unit.Start();
+                wemo.Driver.search();
+                Assert.True(fan.isAvailable);
+                Assert.Contains("SUBSCRIBE renew " + first, unit.Received);
 
-                    // A new listener: the old subscription is left and a new one made.
-                    Assert.True(wemo.Driver.Link(18918));
-                    Assert.Contains("UNSUBSCRIBE " + first, unit.Received);
-                    Assert.Contains(Callback(18918, fan), unit.Received);
-                    Assert.NotEqual(first, fan.Link.SID);
+                // A new listener: the old subscription is left and a new one made.
+                Assert.True(wemo.Driver.Link(18918));
+                Assert.Contains("UNSUBSCRIBE " + first, unit.Received);
+                Assert.Contains(Callback(18918, fan), unit.Received);
+                Assert.NotEqual(first, fan.Link.SID);
 
-                    // A listener that fails: the subscription is dropped.
-                    Assert.False(wemo.Driver.Link(18919));
-                    Assert.Equal(string.Empty, fan.Link.SID);
-                }
+                // A listener that fails: the subscription is dropped.
+                Assert.False(wemo.Driver.Link(18919));
+                Assert.Equal(string.Empty, fan.Link.SID);
             }
-            finally { blocker.Stop(); }
         }
 
         [Fact]
         public void RefreshAndPollingReadEachDevice()
         {
             // With no listener the unit sends no events, so only reads can see its presses.
-            var blocker = new TcpListener(IPAddress.Any, 18920);
-            blocker.Start();
-            try
+            using (var blocker = new TcpListener(IPAddress.Any, 18920))
+            using (var wemo = new Wemo("127.0.0.20"))
             {
-                using (var wemo = new Wemo("127.0.0.20"))
-                {
-                    var unit = wemo.Unit("127.0.0.20", 49153, "Socket", "120", "Pump");
-                    wemo.Driver.Link(18920);
-                    var pump = wemo.Device<WemoOutlet>("Pump");
+                blocker.Start();
+                var unit = wemo.Unit("127.0.0.20", 49153, "Socket", "120", "Pump");
+                wemo.Driver.Link(18920);
+                var pump = wemo.Device<WemoOutlet>("Pump");
 
-                    unit.Press();
-                    wemo.Driver.refresh();
-                    Assert.True(pump.isOn);
-                    Assert.Contains("Pump: On", wemo.Updates);
+                unit.Press();
+                wemo.Driver.refresh();
+                Assert.True(pump.isOn);
+                Assert.Contains("Pump: On", wemo.Updates);
 
-                    wemo.Driver.pollingSeconds = 1;
-                    wemo.Driver.Link(18920);
-                    unit.Press();
-                    Assert.True(Wemo.Until(() => !pump.isOn));
-                    Assert.Contains("Pump: Off", wemo.Updates);
-                }
+                wemo.Driver.pollingSeconds = 1;
+                wemo.Driver.Link(18920);
+                unit.Press();
+                Assert.True(Wemo.Until(() => !pump.isOn));
+                Assert.Contains("Pump: Off", wemo.Updates);
             }
-            finally { blocker.Stop(); }
         }
 
         [Fact]
