@@ -180,7 +180,9 @@ namespace SOLNOTEC.Tests
                 var first = fan.Link.SID;
                 Assert.StartsWith("uuid:", first);
 
-                // Lost and found again at the same place: the subscription is renewed.
+                // Lost and found again at the same place, once its first event is in: the
+                // subscription is renewed.
+                Assert.True(Wemo.Until(() => unit.Received.Contains("NOTIFY http://127.0.0.1:18917/wemo/" + fan.Link.Key)));
                 unit.Stop();
                 wemo.Driver.refresh();
                 Assert.False(fan.isAvailable);

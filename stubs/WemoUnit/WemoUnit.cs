@@ -9,6 +9,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Security;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -30,7 +31,7 @@ namespace WemoUnitStub
         public int BinaryState { get { lock (aoState) return anState; } }
         public int Brightness { get { lock (aoState) return anBrightness; } }
         /// <summary>
-        /// What the unit was asked, one line a request, oldest first.
+        /// What the unit was asked, one line a request, and each event it sent, oldest first.
         /// </summary>
         public string[] Received { get { lock (aoState) return apReceived.ToArray(); } }
 
@@ -146,7 +147,7 @@ namespace WemoUnitStub
         private string aoSetup()
         {
             return "<?xml version=\"1.0\"?><root xmlns=\"urn:Belkin:device-1-0\"><device>" +
-                   $"<deviceType>urn:Belkin:device:{Kind}:1</deviceType><friendlyName>{aoEscape(Name)}</friendlyName>" +
+                   $"<deviceType>urn:Belkin:device:{Kind}:1</deviceType><friendlyName>{SecurityElement.Escape(Name)}</friendlyName>" +
                    $"<manufacturer>Belkin International Inc.</manufacturer><modelName>{Kind}</modelName>" +
                    $"<UDN>{UDN}</UDN><serialNumber>{UDN.Substring(UDN.LastIndexOf('-') + 1)}</serialNumber>" +
                    $"<macAddress>{aoMac()}</macAddress><firmwareVersion>WeMo_WW_2.00.11532.PVT-OWRT-{Kind}</firmwareVersion>" +
@@ -160,10 +161,6 @@ namespace WemoUnitStub
         private string aoMac()
         {
             return "94103E00" + string.Concat(IPAddress.Parse(Address).GetAddressBytes().Skip(2).Select(b => b.ToString("X2")));
-        }
-        private static string aoEscape(string text)
-        {
-            return System.Security.SecurityElement.Escape(text);
         }
         private void aoSoap(string action, string body, HttpListenerResponse response)
         {
@@ -282,6 +279,7 @@ namespace WemoUnitStub
                         ldRequest.Headers.TryAddWithoutValidation("NTS", "upnp:propchange");
                         ldRequest.Headers.TryAddWithoutValidation("SID", sid);
                         apNotifier.Send(ldRequest).Dispose();
+                        lock (aoState) apReceived.Add("NOTIFY " + callback);
                     }
                     catch (Exception e)
                     { Console.Error.WriteLine($"WemoUnit: NOTIFY {callback}: {e.Message}"); }
