@@ -22,6 +22,11 @@ namespace SOLNOTEC.Tests
             return $"SUBSCRIBE http://127.0.0.1:{port}/wemo/{device.Link.Key}";
         }
 
+        private static string Event(int port, IWemoDevice device)
+        {
+            return $"NOTIFY http://127.0.0.1:{port}/wemo/{device.Link.Key}";
+        }
+
         [Fact]
         public void LinkFindsAnnouncedAndProbedUnitsAndSubscribesEach()
         {
@@ -114,6 +119,9 @@ namespace SOLNOTEC.Tests
                 wemo.Driver.Link(18915, new[] { "127.0.0.17" });
                 var den = wemo.Device<WemoLight>("Den");
                 var stairs = wemo.Device<WemoLight>("Stairs");
+                // The first event of each unit is let in first, so that it cannot reset I between
+                // setting it and setI.
+                Assert.True(Wemo.Until(() => dimmer.Received.Contains(Event(18915, den)) && button.Received.Contains(Event(18915, stairs))));
 
                 den.I = 0.4;
                 den.setI();
@@ -182,7 +190,7 @@ namespace SOLNOTEC.Tests
 
                 // Lost and found again at the same place, once its first event is in: the
                 // subscription is renewed.
-                Assert.True(Wemo.Until(() => unit.Received.Contains("NOTIFY http://127.0.0.1:18917/wemo/" + fan.Link.Key)));
+                Assert.True(Wemo.Until(() => unit.Received.Contains(Event(18917, fan))));
                 unit.Stop();
                 wemo.Driver.refresh();
                 Assert.False(fan.isAvailable);

@@ -73,11 +73,14 @@ namespace SOLNOTEC.Support
                 }
                 catch (Exception e)
                 { onException?.Invoke("SOLNOTECHttpCws.Serve", e); }
-                finally
+
+                try
                 {
                     ldContext.Response.StatusCode = 200;
                     ldContext.Response.Close();
                 }
+                catch (Exception)
+                { } // closed, or the caller has gone
             }
         }
         public void Dispose()

@@ -109,9 +109,13 @@ namespace WemoUnitStub
                 try { ldContext = ldListener.GetContext(); }
                 catch (Exception) { return; }
 
-                try { aoHandle(ldContext.Request, ldContext.Response); }
-                catch (Exception e) { Console.Error.WriteLine("WemoUnit: " + e.Message); ldContext.Response.StatusCode = 500; }
-                finally { ldContext.Response.Close(); }
+                try
+                {
+                    try { aoHandle(ldContext.Request, ldContext.Response); }
+                    catch (Exception e) { Console.Error.WriteLine("WemoUnit: " + e.Message); ldContext.Response.StatusCode = 500; }
+                    finally { ldContext.Response.Close(); }
+                }
+                catch (Exception) { } // stopped, or the caller has gone
             }
         }
         private void aoHandle(HttpListenerRequest request, HttpListenerResponse response)
