@@ -267,14 +267,15 @@ namespace WemoUnitStub
                     aoNotify(leSubscription.Key, leSubscription.Value);
         }
         /// <summary>
-        /// Events are sent one after another, in the order they were made.
+        /// Events are sent one after another, in the order they were made, and no thread waits
+        /// for the answer.
         /// </summary>
         private void aoNotify(string sid, string callback)
         {
             var lsBody = "<?xml version=\"1.0\"?><e:propertyset xmlns:e=\"urn:schemas-upnp-org:event-1-0\"><e:property>" + aoValues(true) + "</e:property></e:propertyset>";
 
             lock (aoState)
-                apNotifying = apNotifying.ContinueWith(_ =>
+                apNotifying = apNotifying.ContinueWith(async _ =>
                 {
                     try
                     {
@@ -282,12 +283,12 @@ namespace WemoUnitStub
                         ldRequest.Headers.TryAddWithoutValidation("NT", "upnp:event");
                         ldRequest.Headers.TryAddWithoutValidation("NTS", "upnp:propchange");
                         ldRequest.Headers.TryAddWithoutValidation("SID", sid);
-                        apNotifier.Send(ldRequest).Dispose();
+                        (await apNotifier.SendAsync(ldRequest)).Dispose();
                         lock (aoState) apReceived.Add("NOTIFY " + callback);
                     }
                     catch (Exception e)
                     { Console.Error.WriteLine($"WemoUnit: NOTIFY {callback}: {e.Message}"); }
-                });
+                }).Unwrap();
         }
         private static void aoWrite(HttpListenerResponse response, int status, string text)
         {
