@@ -12,6 +12,8 @@ namespace SOLNOTEC.Example
     /// </summary>
     public static class Program
     {
+        private const string cCommands = "commands: list, toggle N, level N P, search, refresh, quit";
+
         public static void Main(string[] args)
         {
             var wemo = new SOLNOTECWemo();
@@ -24,7 +26,7 @@ namespace SOLNOTEC.Example
             wemo.onInvalidIP = () => Console.WriteLine("invalid address ignored");
 
             wemo.Link(args.Length > 0 ? int.Parse(args[0]) : SOLNOTECWemo.cEventPort, args.Skip(1));
-            Console.WriteLine("commands: list, toggle N, level N P, search, refresh, quit");
+            Console.WriteLine(cCommands);
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -60,7 +62,7 @@ namespace SOLNOTEC.Example
                     case null:
                         break;
                     default:
-                        Console.WriteLine("commands: list, toggle N, level N P, search, refresh, quit");
+                        Console.WriteLine(cCommands);
                         break;
                 }
             }
