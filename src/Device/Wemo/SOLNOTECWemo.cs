@@ -153,10 +153,16 @@ namespace SOLNOTEC.Device.Wemo
                         onError?.Invoke("No devices responded; the Wemo may be unreachable or the port may be blocked by a firewall");
 
                     // Any earlier timer is replaced so that repeated Link calls do not stack
-                    // searches. A new search runs every 600 seconds (10 × 60).
-                    apSearchTimer?.Dispose();
-                    apSearchTimer = new SOLNOTECTimer(() => aoSearchDevices(), cSearchMinutes * 60, true, false);
-                    apPolling.Start(pollingSeconds);
+                    // searches. A new search runs every 600 seconds (10 × 60). Started under
+                    // aoDevices, where Dispose sets abShutDown, so Dispose stops what starts here.
+                    lock (aoDevices)
+                    {
+                        if (abShutDown) { aoShutDown(); return false; }
+
+                        apSearchTimer?.Dispose();
+                        apSearchTimer = new SOLNOTECTimer(() => aoSearchDevices(), cSearchMinutes * 60, true, false);
+                        apPolling.Start(pollingSeconds);
+                    }
                 }
                 catch (Exception e)
                 { onException?.Invoke("SOLNOTECWemo.Link", e); }
@@ -451,8 +457,9 @@ namespace SOLNOTEC.Device.Wemo
         {
             onConsole?.Invoke($"aoIsValidIP: {b}");
 
-            // IPAddress.TryParse also accepts IPv6 and short forms such as "10".
-            return System.Net.IPAddress.TryParse(b, out var llAddress);
+            // IPAddress.TryParse also accepts IPv6 and short forms such as "10", so only an IPv4
+            // address written in its own dotted form passes.
+            return System.Net.IPAddress.TryParse(b, out var llAddress) && llAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && llAddress.ToString() == b;
         }
         /// <summary>
         /// Routes an event to a device by the key at the end of the subscription URL. For example,
