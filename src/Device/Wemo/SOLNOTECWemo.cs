@@ -178,22 +178,22 @@ namespace SOLNOTEC.Device.Wemo
         /// A port that is zero or less, or above 65535, falls back to 8989. If the same port is
         /// already listening, it returns true without notifying devices.
         /// </summary>
-        private bool abCreateServer(int b)
+        private bool abCreateServer(int port)
         {
             var lbDuplicate = false;
 
-            onConsole?.Invoke($"SOLNOTECWemo.CreateServer ({b})");
+            onConsole?.Invoke($"SOLNOTECWemo.CreateServer ({port})");
 
-            if (b <= 0 || b > 65535)
-                b = cEventPort;
+            if (port <= 0 || port > 65535)
+                port = cEventPort;
 
-            if (b == eventPort && isListening)
+            if (port == eventPort && isListening)
                 return true;
 
             apServer?.Dispose();
             apServer = null;
 
-            eventPort = b; // updated before the probes so each device is handed the right URL to subscribe against
+            eventPort = port; // updated before the probes so each device is handed the right URL to subscribe against
 
             var ldServer = new SOLNOTECHttpCws();
 
@@ -203,27 +203,27 @@ namespace SOLNOTEC.Device.Wemo
             // This flag only chooses the error text below.
             ldServer.onDuplicate = () => lbDuplicate = true;
 
-            ldServer.onRequest = (e, f) => aoProcess(e, f);
+            ldServer.onRequest = aoProcess;
 
-            if (!ldServer.IsSupported || !ldServer.Link($"http://*:{b}{cPath}"))
+            if (!ldServer.IsSupported || !ldServer.Link($"http://*:{port}{cPath}"))
             {
                 ldServer.Dispose();
 
                 onError?.Invoke(lbDuplicate
-                    ? $"Port {b} is already served by another listener in this process"
-                    : $"Unable to listen on port {b}; the port may be in use or blocked by a firewall. The Wemo will not send events");
+                    ? $"Port {port} is already served by another listener in this process"
+                    : $"Unable to listen on port {port}; the port may be in use or blocked by a firewall. The Wemo will not send events");
 
                 // Every existing device is told the outcome, failure here and success below.
-                foreach (var leRejected in getDevices())
-                    leRejected.Link.Cancel();
+                foreach (var leDevice in getDevices())
+                    leDevice.Link.Cancel();
 
                 return false;
             }
 
             apServer = ldServer;
 
-            foreach (var leRejected in getDevices())
-                leRejected.Link.Resub();
+            foreach (var leDevice in getDevices())
+                leDevice.Link.Resub();
 
             return true;
         }
@@ -256,15 +256,15 @@ namespace SOLNOTEC.Device.Wemo
             aoSearchDevices(false);
         }
         /// <summary>
-        /// With b true the caller waits for any running search to finish, as the first search in
-        /// Link does. With b false the call returns at once if a search is already running, so
+        /// With wait true the caller waits for any running search to finish, as the first search in
+        /// Link does. With wait false the call returns at once if a search is already running, so
         /// timer ticks and manual search calls never queue up behind each other.
         /// </summary>
-        private void aoSearchDevices(bool b)
+        private void aoSearchDevices(bool wait)
         {
-            onConsole?.Invoke($"SOLNOTECWemo.SearchDevices ({b})");
+            onConsole?.Invoke($"SOLNOTECWemo.SearchDevices ({wait})");
 
-            if (b)
+            if (wait)
                 Monitor.Enter(aoSearch);
             else if (!Monitor.TryEnter(aoSearch))
                 return;
@@ -323,26 +323,26 @@ namespace SOLNOTEC.Device.Wemo
                 Monitor.Exit(aoSearch);
             }
         }
-        private void aoCreateDevice(string b, int d, WemoSetup e = null)
+        private void aoCreateDevice(string host, int port, WemoSetup setup = null)
         {
-            onConsole?.Invoke($"SOLNOTECWemo.CreateDevice ({b}, {d})");
+            onConsole?.Invoke($"SOLNOTECWemo.CreateDevice ({host}, {port})");
 
             try
             {
                 if (abShutDown)
                     return;
 
-                if (e == null)
-                    e = WemoLink.readSetup(b, d, null, onConsole, onException);
+                if (setup == null)
+                    setup = WemoLink.readSetup(host, port, null, onConsole, onException);
 
-                if (e == null || abShutDown)
+                if (setup == null || abShutDown)
                     return;
 
-                var leKind = WemoLink.kindOf(e.UDN);
+                var leKind = WemoLink.kindOf(setup.UDN);
 
                 if (leKind == WemoKind.unknown)
                 {
-                    onConsole?.Invoke($"Unrecognized Wemo device ignored: {e.UDN} ({e.ModelName})");
+                    onConsole?.Invoke($"Unrecognized Wemo device ignored: {setup.UDN} ({setup.ModelName})");
                     return;
                 }
 
@@ -356,11 +356,11 @@ namespace SOLNOTEC.Device.Wemo
 
                     // The UDN is the device identity. A device that turns up again at a new host
                     // or port only has its address updated and is never added twice.
-                    leDevice = apDevices.FirstOrDefault(feExisting => feExisting.ID == e.UDN);
+                    leDevice = apDevices.FirstOrDefault(feExisting => feExisting.ID == setup.UDN);
 
                     if (leDevice == null)
                     {
-                        leDevice = aoCreateDevice (leKind, e, b, d);
+                        leDevice = aoCreateDevice (leKind, setup, host, port);
 
                         apDevices.Add(leDevice);
                         announce = true;
@@ -372,34 +372,34 @@ namespace SOLNOTEC.Device.Wemo
                 // is set only after that.
                 if (!announce)
                 {
-                    leDevice.Link.Console(b, d, e);
+                    leDevice.Link.Console(host, port, setup);
                     return;
                 }
 
                 leDevice.Link.read();
 
-                aoCreateDevice ((SOLNOTECBaseDevice)leDevice);
+                aoDeviceAdded ((SOLNOTECBaseDevice)leDevice);
 
                 leDevice.Link.aSubscribe = true;
                 leDevice.Link.Subscribe();
             }
             catch (System.Exception ex)
-            { onException?.Invoke($"SOLNOTECWemo.CreateDevice ({b}, {d})", ex); }
+            { onException?.Invoke($"SOLNOTECWemo.CreateDevice ({host}, {port})", ex); }
         }
         /// <summary>
         /// Plug, insight and outdoorPlug become outlets; every other recognized kind becomes a
         /// light.
         /// </summary>
-        private IWemoDevice aoCreateDevice(WemoKind b, WemoSetup d, string e, int g)
+        private IWemoDevice aoCreateDevice(WemoKind kind, WemoSetup setup, string host, int port)
         {
-            onConsole?.Invoke($"SOLNOTECWemo.CreateDevice ({b}, {d.UDN})");
+            onConsole?.Invoke($"SOLNOTECWemo.CreateDevice ({kind}, {setup.UDN})");
 
             IWemoDevice lDevice;
 
-            if (b == WemoKind.plug || b == WemoKind.insight || b == WemoKind.outdoorPlug)
-                lDevice = new WemoOutlet (this, b, d, e, g);
+            if (kind == WemoKind.plug || kind == WemoKind.insight || kind == WemoKind.outdoorPlug)
+                lDevice = new WemoOutlet (this, kind, setup, host, port);
             else
-                lDevice = new WemoLight (this, b, d, e, g);
+                lDevice = new WemoLight (this, kind, setup, host, port);
 
             var lBase = (SOLNOTECBaseDevice)lDevice;
 
@@ -430,49 +430,49 @@ namespace SOLNOTEC.Device.Wemo
 
             apPolling.PollNow();
         }
-        internal void aoCreateDevice(SOLNOTECBaseDevice b)
+        internal void aoDeviceAdded(SOLNOTECBaseDevice device)
         {
-            onConsole?.Invoke($"SOLNOTECWemo.CreateDevice (event): {b.ID}-{b.Name}");
+            onConsole?.Invoke($"SOLNOTECWemo.CreateDevice (event): {device.ID}-{device.Name}");
 
-            onAdd?.Invoke(b);
+            onAdd?.Invoke(device);
         }
-        internal void aoDeviceValueChanged(SOLNOTECBaseDevice b)
+        internal void aoDeviceValueChanged(SOLNOTECBaseDevice device)
         {
-            onConsole?.Invoke($"SOLNOTECWemo.DeviceValueChanged (event): {b.ID}-{b}");
+            onConsole?.Invoke($"SOLNOTECWemo.DeviceValueChanged (event): {device.ID}-{device}");
 
-            onUpdate?.Invoke(b);
+            onUpdate?.Invoke(device);
         }
-        internal string aoServerAddress(WemoLink b)
+        internal string aoServerAddress(WemoLink link)
         {
-            onConsole?.Invoke($"SOLNOTECWemo.ServerAddress: {b.UDN}");
+            onConsole?.Invoke($"SOLNOTECWemo.ServerAddress: {link.UDN}");
 
             if (!isListening)
                 return string.Empty;
 
-            var lsAddress = SOLNOTECUdp.localAddressFor(b.Host, onConsole, onException);
+            var lsAddress = SOLNOTECUdp.localAddressFor(link.Host, onConsole, onException);
 
-            return lsAddress == string.Empty ? string.Empty : $"http://{lsAddress}:{eventPort}{cPath}{b.Key}";
+            return lsAddress == string.Empty ? string.Empty : $"http://{lsAddress}:{eventPort}{cPath}{link.Key}";
         }
-        private bool aoIsValidIP(string b)
+        private bool aoIsValidIP(string address)
         {
-            onConsole?.Invoke($"aoIsValidIP: {b}");
+            onConsole?.Invoke($"aoIsValidIP: {address}");
 
             // IPAddress.TryParse also accepts IPv6 and short forms such as "10", so only an IPv4
             // address written in its own dotted form passes.
-            return System.Net.IPAddress.TryParse(b, out var llAddress) && llAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && llAddress.ToString() == b;
+            return System.Net.IPAddress.TryParse(address, out var llAddress) && llAddress.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork && llAddress.ToString() == address;
         }
         /// <summary>
         /// Routes an event to a device by the key at the end of the subscription URL. For example,
         /// "/wemo/abc123/event?x" is trimmed to "wemo/abc123/event?x", the "wemo/" prefix is
         /// removed, and the rest is cut at the first '/' or '?', leaving "abc123".
         /// </summary>
-        private void aoProcess(string b, string d)
+        private void aoProcess(string path, string body)
         {
-            onConsole?.Invoke($"SOLNOTECWemo.Process: {b}\r{d}");
+            onConsole?.Invoke($"SOLNOTECWemo.Process: {path}\r{body}");
 
             try
             {
-                var lsPath = (b ?? string.Empty).Trim('/');
+                var lsPath = (path ?? string.Empty).Trim('/');
 
                 if (lsPath.StartsWith(cPath.TrimStart('/')))
                     lsPath = lsPath.Substring(cPath.TrimStart('/').Length);
@@ -491,7 +491,7 @@ namespace SOLNOTEC.Device.Wemo
                     return;
                 }
 
-                var llProperties = WemoLink.properties(d);
+                var llProperties = WemoLink.properties(body);
 
                 // An event with no properties leaves the device unchanged.
                 if (llProperties.Count > 0)

@@ -17,24 +17,24 @@ namespace SOLNOTEC.Device.Wemo
         /// </summary>
         private double          apLevel = 1;
 
-		internal WemoLight(SOLNOTECWemo b, WemoKind d, WemoSetup e, string g, int h)
+		internal WemoLight(SOLNOTECWemo owner, WemoKind kind, WemoSetup setup, string host, int port)
         {
-            Owner = b;
-            Kind = d;
+            Owner = owner;
+            Kind = kind;
 
-            ID           = e.UDN;
-            Name         = e.FriendlyName != string.Empty ? e.FriendlyName : $"Wemo {WemoNames.kind (d)}";
+            ID           = setup.UDN;
+            Name         = setup.FriendlyName != string.Empty ? setup.FriendlyName : $"Wemo {WemoNames.kind (kind)}";
             Manufacturer = "Belkin";
-            Model        = WemoNames.kind (d);
-            SerialNumber = e.SerialNumber;
-            MAC          = WemoNames.mac (e.MacAddress);
-            FirmwareVersion = e.FirmwareVersion;
+            Model        = WemoNames.kind (kind);
+            SerialNumber = setup.SerialNumber;
+            MAC          = WemoNames.mac (setup.MacAddress);
+            FirmwareVersion = setup.FirmwareVersion;
 
             IScale.deviceMin = 0;
             IScale.deviceMax = 100;
-            isDimmable   = d == WemoKind.dimmer || d == WemoKind.dimmerV2;
+            isDimmable   = kind == WemoKind.dimmer || kind == WemoKind.dimmerV2;
 
-            Link         = new WemoLink (b, this, e, g, h);
+            Link         = new WemoLink (owner, this, setup, host, port);
 
             isInitialized = true;
         }
@@ -50,15 +50,15 @@ namespace SOLNOTEC.Device.Wemo
 
             // Brightness 0 or outside 1..100 is ignored, so an off report does not wipe the
             // remembered level.
-            if (isDimmable && values.TryGetValue("brightness", out var b) && int.TryParse (b, out var d) && d > 0 && d <= 100)
-                apLevel = IScale.fromDevice (d);
+            if (isDimmable && values.TryGetValue("brightness", out var lsValue) && int.TryParse (lsValue, out var liBrightness) && liBrightness > 0 && liBrightness <= 100)
+                apLevel = IScale.fromDevice (liBrightness);
 
-            if (values.TryGetValue("binarystate", out b))
+            if (values.TryGetValue("binarystate", out lsValue))
             {
-                var e = WemoLink.state (b);
+                var liState = WemoLink.state (lsValue);
                 // A negative result leaves isOn unchanged.
-                if (e >= 0)
-                    isOn = e != 0;
+                if (liState >= 0)
+                    isOn = liState != 0;
             }
 
             I = isOn ? apLevel : 0;
