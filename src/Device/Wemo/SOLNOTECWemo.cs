@@ -372,7 +372,7 @@ namespace SOLNOTEC.Device.Wemo
                 // is set only after that.
                 if (!announce)
                 {
-                    leDevice.Link.Console(host, port, setup);
+                    leDevice.Link.Rebind(host, port, setup);
                     return;
                 }
 

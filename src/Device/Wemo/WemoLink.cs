@@ -49,7 +49,7 @@ namespace SOLNOTEC.Device.Wemo
         private readonly object aControlLock = new object();
         private readonly object aDetailLock = new object();
         private readonly object aStateLock = new object();
-        private readonly object aLoopLock = new object();
+        private readonly object aSubscribeLock = new object();
         private readonly SOLNOTECHttp aControl = new SOLNOTECHttp(false, true);
         /// <summary>
         /// Its queued value is never read; each item only wakes Poll to run the pending command.
@@ -142,14 +142,14 @@ namespace SOLNOTEC.Device.Wemo
             Host = pHost;
             Port = pPort;
             aBase.Address = pHost;
-            aControl.Link("http://" + pHost + ":" + pPort, 3, "GET");
+            aControl.Link("http://" + pHost + ":" + pPort, SOLNOTECWemo.cTimeoutSeconds, "GET");
         }
 
         /// <summary>
         /// Called when the unit is seen again. It rebinds only if host or port moved, and it
         /// refreshes and resubscribes only when it moved or is marked unavailable.
         /// </summary>
-        internal void Console(string pHost, int pPort, WemoSetup pSetup)
+        internal void Rebind(string pHost, int pPort, WemoSetup pSetup)
         {
             { var write = onConsole; if (write != null) write("Wemo Link Console HERE " + UDN + " " + pHost + " " + pPort); }
             var changed = false;
@@ -277,7 +277,7 @@ namespace SOLNOTEC.Device.Wemo
             {
                 // At most one rediscovery every 120 seconds. This return runs inside try, so
                 // finally still clears aLoop.
-                if ((DateTime.UtcNow - aTry).TotalSeconds < 120) return;
+                if ((DateTime.UtcNow - aTry).TotalSeconds < SOLNOTECWemo.cProbeSeconds) return;
                 aTry = DateTime.UtcNow;
                 if (!Discover()) return;
                 read();
@@ -442,22 +442,22 @@ namespace SOLNOTEC.Device.Wemo
                 {
                     http.onConsole = console;
                     http.onException = exception;
-                    http.Link("http://" + host + ":" + port, 3, "GET");
+                    http.Link("http://" + host + ":" + port, SOLNOTECWemo.cTimeoutSeconds, "GET");
                     body = http.getString("/setup.xml", 1);
                     if (!http.Succeeded || string.IsNullOrEmpty(body)) return null;
                 }
                 var doc = new XmlDocument { XmlResolver = null };
                 doc.LoadXml(body);
-                var room = node(doc, "device");
-                if (room == null) return null;
+                var device = node(doc, "device");
+                if (device == null) return null;
                 var setup = new WemoSetup
                 {
-                    UDN = text(room, "UDN"),
-                    FriendlyName = text(room, "friendlyName"),
-                    ModelName = text(room, "modelName"),
-                    SerialNumber = text(room, "serialNumber"),
-                    MacAddress = text(room, "macAddress"),
-                    FirmwareVersion = text(room, "firmwareVersion")
+                    UDN = text(device, "UDN"),
+                    FriendlyName = text(device, "friendlyName"),
+                    ModelName = text(device, "modelName"),
+                    SerialNumber = text(device, "serialNumber"),
+                    MacAddress = text(device, "macAddress"),
+                    FirmwareVersion = text(device, "firmwareVersion")
                 };
                 if (setup.UDN == string.Empty) return null;
                 if (!string.IsNullOrEmpty(udn) && setup.UDN != udn)
@@ -511,7 +511,7 @@ namespace SOLNOTEC.Device.Wemo
             { var write = onConsole; if (write != null) write("Wemo Link Subscribe " + UDN); }
             // If another Subscribe is running, reschedule instead of blocking. The early return is
             // before try, so Exit runs only after a successful enter.
-            if (!Monitor.TryEnter(aLoopLock))
+            if (!Monitor.TryEnter(aSubscribeLock))
             {
                 Delay(1);
                 return;
@@ -529,11 +529,11 @@ namespace SOLNOTEC.Device.Wemo
                     return;
                 }
                 string previous;
-                int wearQueue;
+                int epoch;
                 lock (aDetailLock)
                 {
                     previous = aSID;
-                    wearQueue = aEpoch;
+                    epoch = aEpoch;
                 }
                 var headers = new Dictionary<string, string>
                 {
@@ -570,17 +570,17 @@ namespace SOLNOTEC.Device.Wemo
                 if (ok && status == 200 && (sid != string.Empty || previous != string.Empty))
                 {
                     var delay = 300;
-                    const string pHeading = "Second-";
+                    const string heading = "Second-";
                     int parsed;
-                    // Substring(7) skips "Second-". Missing, unparsable or zero values keep 300,
+                    // Substring skips "Second-". Missing, unparsable or zero values keep 300,
                     // and larger values are capped at 300.
-                    if (duration.StartsWith(pHeading, StringComparison.OrdinalIgnoreCase) &&
-                        int.TryParse(duration.Substring(7), out parsed) && parsed > 0)
+                    if (duration.StartsWith(heading, StringComparison.OrdinalIgnoreCase) &&
+                        int.TryParse(duration.Substring(heading.Length), out parsed) && parsed > 0)
                         delay = Math.Min(300, parsed);
                     var restart = false;
                     lock (aDetailLock)
                     {
-                        restart = wearQueue != aEpoch;
+                        restart = epoch != aEpoch;
                         if (!restart && sid != string.Empty) aSID = sid;
                         aFail = 0;
                     }
@@ -615,7 +615,7 @@ namespace SOLNOTEC.Device.Wemo
                     Delay(1);
                     return;
                 }
-                Delay(60);
+                Delay(SOLNOTECWemo.cRetrySeconds);
                 // The count includes any failure type, but rediscovery starts only when this
                 // attempt got no answer and at least two failures ran in a row.
                 if (!ok && fail >= 2) Fail();
@@ -623,11 +623,11 @@ namespace SOLNOTEC.Device.Wemo
             catch (Exception ex)
             {
                 { var error = onException; if (error != null) error("Wemo Link Subscribe " + UDN, ex); }
-                Delay(60);
+                Delay(SOLNOTECWemo.cRetrySeconds);
             }
             finally
             {
-                Monitor.Exit(aLoopLock);
+                Monitor.Exit(aSubscribeLock);
             }
         }
 
