@@ -29,7 +29,7 @@ namespace SOLNOTEC.Device.Wemo
             // ungrouped.
             var text = new string((value ?? string.Empty).Where(Uri.IsHexDigit).ToArray()).ToUpperInvariant();
             if (text.Length != 12) return text;
-            return string.Join(".", Enumerable.Range(0, 6).Select(skip => new string(text.Skip(skip * 2).Take(2).ToArray())));
+            return string.Join(".", Enumerable.Range(0, 6).Select(pair => new string(text.Skip(pair * 2).Take(2).ToArray())));
         }
     }
 }
